@@ -1,0 +1,9 @@
+using System;
+
+namespace LantaVio.types
+{
+    class NoSuchLineException : Exception
+    {
+        public NoSuchLineException() { }
+    }
+}
