@@ -1,0 +1,136 @@
+// Stand-in for SuperWebSocket (SuperSocket's WebSocket server), which NuGet does not serve here.
+// It holds only the members that LantaVio calls and hands the WebSocket protocol on to
+// websocket-sharp (WebSocketSharp-netstandard).
+using System;
+using SuperSocket.SocketBase;
+using SuperWebSocket.Protocol;
+
+namespace SuperSocket.SocketBase
+{
+    /// <summary>
+    /// A client's connection to the server.
+    /// </summary>
+    public abstract class AppSession<TAppSession, TRequestInfo>
+        where TAppSession : AppSession<TAppSession, TRequestInfo>
+    {
+        public string SessionID { get; protected set; }
+
+        public abstract void Send(string message);
+
+        public abstract void Close();
+    }
+}
+
+namespace SuperWebSocket.Protocol
+{
+    public interface IWebSocketFragment
+    {
+    }
+}
+
+namespace SuperWebSocket
+{
+    public class WebSocketSession : AppSession<WebSocketSession, IWebSocketFragment>
+    {
+        private WebSocketSharp.WebSocket socket;
+
+        internal WebSocketSession(string sessionId, WebSocketSharp.WebSocket socket)
+        {
+            SessionID = sessionId;
+            this.socket = socket;
+        }
+
+        /// <summary>
+        /// Does nothing on a connection that is no longer open.
+        /// </summary>
+        public override void Send(string message)
+        {
+            try
+            {
+                socket.Send(message);
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
+
+        public override void Close()
+        {
+            socket.Close();
+        }
+    }
+
+    public class WebSocketServer
+    {
+        public event Action<WebSocketSession> NewSessionConnected;
+        public event Action<WebSocketSession, string> SessionClosed;
+        public event Action<WebSocketSession, string> NewMessageReceived;
+
+        private WebSocketSharp.Server.WebSocketServer server;
+        private int maxConnectionNumber;
+
+        public void Setup(int port, int maxConnectionNumber)
+        {
+            this.maxConnectionNumber = maxConnectionNumber;
+            server = new WebSocketSharp.Server.WebSocketServer(port);
+            server.AddWebSocketService("/", () => new Connection(this));
+        }
+
+        public void Start()
+        {
+            server.Start();
+        }
+
+        public void Stop()
+        {
+            server.Stop();
+        }
+
+        /// <summary>
+        /// Logs what a handler throws, so that the connection stays open.
+        /// </summary>
+        private static void raise(Action handler)
+        {
+            try
+            {
+                handler();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(DateTime.Now + " ERROR WebSocketServer: " + ex);
+            }
+        }
+
+        private class Connection : WebSocketSharp.Server.WebSocketBehavior
+        {
+            private WebSocketServer owner;
+            private WebSocketSession session;
+
+            public Connection(WebSocketServer owner)
+            {
+                this.owner = owner;
+            }
+
+            protected override void OnOpen()
+            {
+                session = new WebSocketSession(ID, Context.WebSocket);
+                if (Sessions.Count > owner.maxConnectionNumber)
+                {
+                    session.Close();
+                    return;
+                }
+                raise(() => owner.NewSessionConnected?.Invoke(session));
+            }
+
+            protected override void OnMessage(WebSocketSharp.MessageEventArgs e)
+            {
+                raise(() => owner.NewMessageReceived?.Invoke(session, e.Data));
+            }
+
+            protected override void OnClose(WebSocketSharp.CloseEventArgs e)
+            {
+                raise(() => owner.SessionClosed?.Invoke(session, e.Reason));
+            }
+        }
+    }
+}
