@@ -57,6 +57,11 @@ namespace LantaVio
         /// </summary>
         void tapiProxyCallback(TapiEvent e, SuperWebSocket.WebSocketSession clientSession)
         {
+            if (clientSession == null)
+            {
+                Logger.logInfo("No client session for " + e.eventType + ": not sent", logName);
+                return;
+            }
             // Zero because these events answer no numbered client message.
             e.messageNumber = 0;
             e.isRequest = true;
@@ -345,6 +350,8 @@ namespace LantaVio
 
             //shutdown websocket server
             websocketServer.stop();
+            tapiProxy.closeProxy();
+            TapiProxy.shutdownTapi();
 
             Logger.logInfo($"The websocket server has been shut down.", logName);
         }

@@ -390,8 +390,8 @@ namespace LantaVio
             if (callback != null)
             {
                 TapiEvent e = new TapiEvent(TapiEventType.LINEDISCONNECTEDIN);
-                TapiProxyLine line = LinesManager.getLine(args.Call.Line.PermanentID, args.Call.Line.Name);
-                WebSocketSession session = getClientSessionForActiveCall(args.Call);
+                TapiProxyLine line = LinesManager.getLine(args.Line.PermanentID, args.Line.Name);
+                WebSocketSession session = LinesManager.getSessionForIncomingCall(line);
                 localLogDebug("clientSession: " + (session == null ? "null" : session.SessionID), "OnLineClosed");
                 e.line = line;
                 callback(e, session);
