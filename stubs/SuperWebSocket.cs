@@ -73,7 +73,7 @@ namespace SuperWebSocket
         {
             this.maxConnectionNumber = maxConnectionNumber;
             server = new WebSocketSharp.Server.WebSocketServer(port);
-            server.AddWebSocketService("/", () => new Connection(this));
+            server.AddWebSocketService<Connection>("/", connection => connection.owner = this);
         }
 
         public void Start()
@@ -103,13 +103,8 @@ namespace SuperWebSocket
 
         private class Connection : WebSocketSharp.Server.WebSocketBehavior
         {
-            private WebSocketServer owner;
+            internal WebSocketServer owner;
             private WebSocketSession session;
-
-            public Connection(WebSocketServer owner)
-            {
-                this.owner = owner;
-            }
 
             protected override void OnOpen()
             {
