@@ -12,14 +12,12 @@ namespace LantaVio
     /// </summary>
     class LinesManager
     {
-        private static string logName = typeof(LinesManager).Name;
         private static List<TapiProxyLine> lines = new List<TapiProxyLine>();
         private static ConcurrentDictionary<TapiProxyLine, WebSocketSession> lineSessions = new ConcurrentDictionary<TapiProxyLine, WebSocketSession>();
 
         public static void initLines(List<TapiProxyLine> proxyLines)
         {
             lines = proxyLines;
-            Logger.logInfo("Lines: " + string.Join(", ", lines.Select(l => l.lineId + ";" + l.lineName)), logName);
         }
 
         public static List<TapiProxyLine> getLines()
