@@ -233,7 +233,7 @@ namespace LantaVio
             {
                 foreach (TapiCall call in line.Calls)
                 {
-                    if (TapiCallDirection.Inbound.Equals(call.Direction))
+                    if (TapiCallDirection.Inbound.Equals(call.Direction) && TapiCallState.Offering.Equals(call.State))
                     {
                         localLogDebug("call answered", "answerCall");
                         call.Answer();
@@ -354,10 +354,10 @@ namespace LantaVio
         {
             TapiCallState state = args.Call.State;
             localLogInfo(String.Format("The call on line '{0}' is changed. State is '{1}'", args.Line.Name, state), "OnCallStateChanged");
-            if (TapiCallState.Dialing.Equals(state)
+            if (TapiCallDirection.Outbound.Equals(args.Call.Direction) && (TapiCallState.Dialing.Equals(state)
                 || TapiCallState.Offering.Equals(state)
                 || TapiCallState.Proceeding.Equals(state)
-                || TapiCallState.Ringing.Equals(state))
+                || TapiCallState.Ringing.Equals(state)))
             {
                 OnOutgoingCall(sender, args);
             }

@@ -2,7 +2,8 @@
 // lines exist here. It holds only the members that LantaVio calls and acts as a small switch
 // between its own lines, read from lines.txt beside the program (one line a row:
 // permanent id;name;address). Its events are raised on a thread of its own, in order, a moment
-// after the call that caused them has returned.
+// after the call that caused them has returned. CallState is raised on each change of a call's
+// state, after the event that the change has, if any.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -93,7 +94,7 @@ namespace Traysoft.AddTapi
         {
             TapiLine called = Lines.Find(l => l.IsOpen && l.Address == number);
             TapiCall outbound = new TapiCall(line, TapiCallDirection.Outbound, line.Address, line.Name, number);
-            post(outbound, TapiCallState.Dialing, () => CallState);
+            post(outbound, TapiCallState.Dialing, () => null);
             if (called != null)
             {
                 TapiCall inbound = new TapiCall(called, TapiCallDirection.Inbound, line.Address, line.Name, number);
@@ -101,7 +102,7 @@ namespace Traysoft.AddTapi
                 outbound.Peer = inbound;
                 post(inbound, TapiCallState.Offering, () => IncomingCall);
             }
-            post(outbound, called == null ? TapiCallState.Proceeding : TapiCallState.Ringing, () => CallState);
+            post(outbound, called == null ? TapiCallState.Proceeding : TapiCallState.Ringing, () => null);
             return outbound;
         }
 
@@ -130,7 +131,9 @@ namespace Traysoft.AddTapi
             events.Add(() =>
             {
                 call.State = state;
-                handler()?.Invoke(null, new TapiEventArgs { Line = call.Line, Call = call });
+                TapiEventArgs args = new TapiEventArgs { Line = call.Line, Call = call };
+                handler()?.Invoke(null, args);
+                CallState?.Invoke(null, args);
             });
         }
     }

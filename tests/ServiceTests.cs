@@ -159,10 +159,17 @@ namespace LantaVio
             TapiEvent incoming = callee.next(TapiEventType.INCOMINGIN);
             Assert.Equal(callerNumber, incoming.phoneNumber);
             Assert.True(incoming.call.isIncoming);
+            Assert.Null(callee.next(TapiEventType.OUTGOINGIN, 500));
 
             callee.send(new TapiEvent(TapiEventType.ACCEPTCALLOUT) { line = callee.lines[1] });
             Assert.NotNull(callee.next(TapiEventType.CALLANSWEREDIN));
             Assert.NotNull(caller.next(TapiEventType.CALLANSWEREDIN));
+
+            // A second call while the first is held: the ringing one is answered.
+            caller.send(new TapiEvent(TapiEventType.DIALOUT) { line = caller.lines[0], phoneNumber = callee.lines[1].adresses[0] });
+            Assert.NotNull(callee.next(TapiEventType.INCOMINGIN));
+            callee.send(new TapiEvent(TapiEventType.ACCEPTCALLOUT) { line = callee.lines[1] });
+            Assert.NotNull(callee.next(TapiEventType.CALLANSWEREDIN));
 
             callee.send(new TapiEvent(TapiEventType.HANGUPINCOMINGOUT) { line = callee.lines[1], phoneNumber = callerNumber });
             Assert.NotNull(callee.next(TapiEventType.CALLDISCONNECTEDIN));

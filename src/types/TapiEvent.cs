@@ -88,7 +88,7 @@ namespace LantaVio.types
             this._eventType = eventType;
         }
 
-        public string ToString()
+        public override string ToString()
         {
             string lineName = line == null ? "" : line.lineName;
             return "'" + eventType + ":" + sessionId + ":" + lineName + ":" + phoneNumber + ":" + messageNumber + ":" + isRequest + "':" + mscServiceVersion;

@@ -29,7 +29,7 @@ namespace LantaVio.types
             
         }
 
-        public string ToString()
+        public override string ToString()
         {
             return lineName;
         }
