@@ -292,7 +292,7 @@ namespace LantaVio
             }
             if (e.sessionId == null)
             {
-                Logger.logError("sendEventToClient: no tapi session " + ((SuperSocket.SocketBase.AppSession<SuperWebSocket.WebSocketSession, SuperWebSocket.Protocol.IWebSocketFragment>)clientSession).SessionID, logName);
+                Logger.logError("sendEventToClient: no tapi session " + clientSession.SessionID, logName);
                 return;
             }
             if (!EventChecker.isInEventOk(e))
@@ -320,8 +320,8 @@ namespace LantaVio
             // text.
             Sec.addCredentials(e);
             string answer = EventConverter.fromEvent(e);
-            Logger.logInfo("sendEventToClient " + ((SuperSocket.SocketBase.AppSession<SuperWebSocket.WebSocketSession, SuperWebSocket.Protocol.IWebSocketFragment>)clientSession).SessionID + ": " + answer, logName);
-            ((SuperSocket.SocketBase.AppSession<SuperWebSocket.WebSocketSession, SuperWebSocket.Protocol.IWebSocketFragment>)clientSession).Send(answer);
+            Logger.logInfo("sendEventToClient " + clientSession.SessionID + ": " + answer, logName);
+            clientSession.Send(answer);
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace LantaVio
                     LinesManager.removeIncomingSession(clientSession);
 
                     //notify client application that lines have been disconnected
-                    Logger.logInfo("shutdownServer: trying to disconnect session " + ((SuperSocket.SocketBase.AppSession<SuperWebSocket.WebSocketSession, SuperWebSocket.Protocol.IWebSocketFragment>)clientSession).SessionID, logName);
+                    Logger.logInfo("shutdownServer: trying to disconnect session " + clientSession.SessionID, logName);
                     // Null request, so the notice carries no message number.
                     sendLineDisconnected(clientSession, null);
                     Logger.logInfo("shutdownServer: closing session", logName);

@@ -2,37 +2,17 @@
 // It holds only the members that LantaVio calls and hands the WebSocket protocol on to
 // websocket-sharp (WebSocketSharp-netstandard).
 using System;
-using SuperSocket.SocketBase;
-using SuperWebSocket.Protocol;
 
-namespace SuperSocket.SocketBase
+namespace SuperWebSocket
 {
     /// <summary>
     /// A client's connection to the server.
     /// </summary>
-    public abstract class AppSession<TAppSession, TRequestInfo>
-        where TAppSession : AppSession<TAppSession, TRequestInfo>
-    {
-        public string SessionID { get; protected set; }
-
-        public abstract void Send(string message);
-
-        public abstract void Close();
-    }
-}
-
-namespace SuperWebSocket.Protocol
-{
-    public interface IWebSocketFragment
-    {
-    }
-}
-
-namespace SuperWebSocket
-{
-    public class WebSocketSession : AppSession<WebSocketSession, IWebSocketFragment>
+    public class WebSocketSession
     {
         private WebSocketSharp.WebSocket socket;
+
+        public string SessionID { get; }
 
         internal WebSocketSession(string sessionId, WebSocketSharp.WebSocket socket)
         {
@@ -43,7 +23,7 @@ namespace SuperWebSocket
         /// <summary>
         /// Does nothing on a connection that is no longer open.
         /// </summary>
-        public override void Send(string message)
+        public void Send(string message)
         {
             try
             {
@@ -54,7 +34,7 @@ namespace SuperWebSocket
             }
         }
 
-        public override void Close()
+        public void Close()
         {
             socket.Close();
         }
