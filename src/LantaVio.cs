@@ -55,7 +55,7 @@ namespace LantaVio
         /// Relays proxy events to the client straight away. They skip the checks and credentials
         /// that _sendEventBackToClient applies.
         /// </summary>
-        void tapiProxyCallback(TapiEvent e, SuperWebSocket.WebSocketSession clientSession)
+        void tapiProxyCallback(TapiEvent e, WebSocketSession clientSession)
         {
             if (clientSession == null)
             {
@@ -216,7 +216,7 @@ namespace LantaVio
             WebSocketSession oldSession = LinesManager.registerIncomingSession(clientSession, line);
             if (oldSession != null)
             {
-                Logger.logInfo($"Disconnect old session: " + oldSession.SessionID, logName);
+                Logger.logInfo("Disconnect old session: " + oldSession.SessionID, logName);
                 sendLineDisconnected(oldSession, null);
             }
 
@@ -353,7 +353,7 @@ namespace LantaVio
             tapiProxy.closeProxy();
             TapiProxy.shutdownTapi();
 
-            Logger.logInfo($"The websocket server has been shut down.", logName);
+            Logger.logInfo("The websocket server has been shut down.", logName);
         }
 
         protected override void OnStop()

@@ -123,7 +123,7 @@ namespace LantaVio
 
         private static TapiEvent setCall(TapiEvent e, TapiEventArgs args)
         {
-            TapiProxyCall call = new types.TapiProxyCall();
+            TapiProxyCall call = new TapiProxyCall();
             call.calledNumber = args.Call.CalledID;
             call.callerNumber = args.Call.CallerID;
             call.isIncoming = TapiCallDirection.Inbound.Equals(args.Call.Direction);
