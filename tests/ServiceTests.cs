@@ -104,7 +104,7 @@ namespace LantaVio
         }
 
         [Fact]
-        public void Job1_ListLines()
+        public void ListLines()
         {
             Client client = new Client();
             client.send(new TapiEvent(TapiEventType.GETLINESOUT) { messageNumber = 4 });
@@ -121,7 +121,7 @@ namespace LantaVio
         }
 
         [Fact]
-        public void Job2_ConnectLineTakesItFromItsHolder()
+        public void ConnectLineTakesItFromItsHolder()
         {
             Client first = Client.bound(), second = Client.bound();
             first.send(new TapiEvent(TapiEventType.CONNECTLINEOUT) { line = first.lines[0] });
@@ -132,7 +132,7 @@ namespace LantaVio
         }
 
         [Fact]
-        public void Job3_DisconnectLine()
+        public void DisconnectLine()
         {
             Client client = Client.bound(0);
             client.send(new TapiEvent(TapiEventType.DISCONNECTLINEOUT) { line = client.lines[0], messageNumber = 7 });
@@ -140,7 +140,7 @@ namespace LantaVio
         }
 
         [Fact]
-        public void Job4_DialAndHangUpOutgoing()
+        public void DialAndHangUpOutgoing()
         {
             Client caller = Client.bound(0);
             string number = caller.lines[1].adresses[0];
@@ -151,7 +151,7 @@ namespace LantaVio
         }
 
         [Fact]
-        public void Job5_IncomingCallAcceptedAndHungUp()
+        public void IncomingCallAcceptedAndHungUp()
         {
             Client caller = Client.bound(0), callee = Client.bound(1);
             string callerNumber = caller.lines[0].adresses[0];
@@ -177,7 +177,7 @@ namespace LantaVio
         }
 
         [Fact]
-        public void Job6_ClientLeavingReleasesItsLine()
+        public void ClientLeavingReleasesItsLine()
         {
             Client caller = Client.bound(0), leaver = Client.bound(1);
             leaver.socket.Close();
